@@ -213,6 +213,6 @@ internal sealed class AppFeedbackSounds : IDisposable
                 (70, 0.0),
                 (100, 330.0)]
             : [(SuccessDurationMs, 880.0)];
-        return FeedbackSoundWave.Encode(segments, gain: 1.0);
+        return FeedbackSoundWave.Encode(segments, volume: 1.0);
     }
 }

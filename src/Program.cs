@@ -37,9 +37,9 @@ internal static class Program
             if (args.Length == 1 && args[0] == "--chrome-ui-self-test")
             {
                 IsUiSmokeTest = true;
-                using AuroraWindow window = new(connectChrome: true, chromeUiTest: true, initialSettingsPage: "chrome");
-                Application.Run(window);
-                return window.ChromeUiTestPassed ? 0 : 1;
+                using AuroraWindow testWindow = new(connectChrome: true, chromeUiTest: true, initialSettingsPage: "chrome");
+                Application.Run(testWindow);
+                return testWindow.ChromeUiTestPassed ? 0 : 1;
             }
             // Any of the three connect switches turns on the browser connection.
             bool connectYandex = args.Length == 1 && args[0] is "--connect-chrome" or "--connect-yandex" or "--connect-browsers";

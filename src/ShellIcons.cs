@@ -42,7 +42,7 @@ internal static class ShellIcons
             // If any shortcut failed, the marker is left unwritten so the next call retries.
             if (!RefreshShortcuts(directory, icon, folders)) return;
             // Sends a shell change notification with no item once all shortcuts are updated.
-            SHChangeNotify(0x08000000, 0, null, nint.Zero);
+            SHChangeNotify(0x08000000, 0, null, IntPtr.Zero);
             Directory.CreateDirectory(Path.GetDirectoryName(marker)!);
             File.WriteAllText(marker, value);
         }
@@ -98,7 +98,7 @@ internal static class ShellIcons
                         link.IconLocation = expectedIcon;
                         link.Save();
                         // Notifies the shell about this one shortcut file.
-                        SHChangeNotify(0x00002000, 5, file, nint.Zero);
+                        SHChangeNotify(0x00002000, 5, file, IntPtr.Zero);
                     }
                     catch (Exception exception) { complete = false; Program.WriteCrash(exception); }
                     finally { if (link != null) Marshal.FinalReleaseComObject(link); }

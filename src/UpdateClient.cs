@@ -167,9 +167,9 @@ internal sealed class UpdateClient : IDisposable
             // written. A missing header is allowed, and the running total check below covers it.
             if (response.Content.Headers.ContentLength is { } announced && announced != release.SizeBytes)
                 throw new InvalidOperationException("Размер установщика на сервере отличается от подписанного релиза.");
-            await using var input = await response.Content.ReadAsStreamAsync();
+            using var input = await response.Content.ReadAsStreamAsync();
             long total = 0;
-            await using (var output = new FileStream(partial, FileMode.Create, FileAccess.Write, FileShare.None, 128 * 1024, true))
+            using (var output = new FileStream(partial, FileMode.Create, FileAccess.Write, FileShare.None, 128 * 1024, true))
             {
                 var buffer = new byte[128 * 1024]; int read;
                 while ((read = await ReadChunkAsync(input, buffer)) != 0)
@@ -255,7 +255,7 @@ internal sealed class UpdateClient : IDisposable
         // InvalidOperationException with their own message. A stalled read raises
         // TimeoutException, which is not an OperationCanceledException, so its own text is
         // returned.
-        if (exception is HttpRequestException { StatusCode: HttpStatusCode.NotFound })
+        if (exception is HttpRequestException && exception.Data["StatusCode"] is HttpStatusCode.NotFound)
             return "Файл релиза ещё не опубликован по адресу " + Channel.ManifestUrl + ".";
         if (exception is HttpRequestException) return "Не удалось подключиться к серверу обновлений: " + exception.Message;
         if (exception is OperationCanceledException) return "Превышено время ожидания сервера обновлений. Повторите попытку.";
@@ -283,10 +283,10 @@ internal sealed class UpdateClient : IDisposable
         EnsureAllowedUri(uri, manifest: true);
         using var response = await client.GetAsync(uri, HttpCompletionOption.ResponseHeadersRead);
         if (response.StatusCode != HttpStatusCode.OK)
-            throw new HttpRequestException("HTTP " + (int)response.StatusCode, null, response.StatusCode);
+            throw new HttpRequestException("HTTP " + (int)response.StatusCode) { Data = { ["StatusCode"] = response.StatusCode } };
         if (response.Content.Headers.ContentLength is { } announced && announced > limit)
             throw new InvalidOperationException("Подписанный манифест слишком велик.");
-        await using var input = await response.Content.ReadAsStreamAsync();
+        using var input = await response.Content.ReadAsStreamAsync();
         using var ms = new MemoryStream();
         var buffer = new byte[8192]; int read;
         while ((read = await ReadChunkAsync(input, buffer)) != 0)
