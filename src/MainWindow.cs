@@ -181,6 +181,154 @@ public sealed class MainWindow : Form
     /// non-cell key even if nothing changed, which is how a failed write recovers.
     /// </summary>
     string operationalSaveError = "";
+    /// <summary>
+    /// Builds the native settings window and the bridge state behind it: a navigation column with
+    /// the five pages, the cards of each page, the inline preview with its buttons, and the files in
+    /// %LOCALAPPDATA%\PVZScannerBridge. Edits in the native controls are saved the way Configure
+    /// saves the same keys: discrete values at once, the name and the offset after the delay.
+    /// Ends with the loads the class already has.
+    /// </summary>
+    public MainWindow()
+    {
+        var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PVZScannerBridge");
+        configFile = Path.Combine(folder, "settings.json");
+        shiftMetricsFile = Path.Combine(folder, "shift_metrics.json");
+        themeFile = Path.Combine(folder, "theme.txt");
+        printQueue = new PrintJobQueue(Path.Combine(folder, "print_queue.json"));
+        History = new OperationHistory(Path.Combine(folder, "history"));
+        History.ImportQueue(printQueue.Latest(int.MaxValue).Reverse());
+        Marketplaces = new MarketplaceIngress();
+        try { darkTheme = File.Exists(themeFile) && File.ReadAllText(themeFile).Trim() == "dark"; } catch (IOException) { }
+
+        titleTextStyle = new("center", false, false, false);
+        numberTextStyle = new("center", true, false, false);
+        footerTextStyle = new("center", false, false, false);
+        titleScalePercent = numberScalePercent = footerScalePercent = 100;
+        duplicateProtectionEnabled = true;
+        printOzonNamedShelves = true;
+        shelfRangeStart = 121;
+
+        Text = "FendaNia Scanner — печать этикеток";
+        Font = new("Segoe UI", 9);
+        ClientSize = new Size(1180, 720);
+        MinimumSize = new Size(980, 600);
+        StartPosition = FormStartPosition.CenterScreen;
+
+        printers = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList };
+        foreach (string name in PrinterSettings.InstalledPrinters) printers.Items.Add(name);
+        sizes = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList };
+        sizes.Items.AddRange(["30x20", "40x30", "40x40", "50x30", "58x30", "58x40", "60x40", "75x50", "100x50", "A4 (210x297)"]);
+        sizes.SelectedItem = "58x40";
+        pvz = new TextBox { Text = DefaultPvzName };
+        cell = new TextBox { Text = "777-33" };
+        showPvz = new CheckBox { Text = "Название ПВЗ", Checked = true, AutoSize = true };
+        showDate = new CheckBox { Text = "Дата", Checked = true, AutoSize = true };
+        showTime = new CheckBox { Text = "Время", Checked = true, AutoSize = true };
+        wrapPvz = new CheckBox { Text = "Перенос названия", AutoSize = true };
+        showSuffix = new CheckBox { Text = "Суффикс номера (-1)", Checked = true, AutoSize = true };
+        fontPvzPt = new NumericUpDown { Minimum = 6, Maximum = 36, Value = 12 };
+        safeTextWidth = new NumericUpDown { Minimum = 50, Maximum = 100, Value = 90 };
+        textScale = new NumericUpDown { Minimum = 50, Maximum = 200, Value = 125 };
+        auto = new CheckBox { Text = "Печатать принятые номера автоматически", AutoSize = true };
+        cooldown = new NumericUpDown { Minimum = 1, Maximum = 60, Value = 10 };
+        printOffsetX = new NumericUpDown { Minimum = -6, Maximum = 6, DecimalPlaces = 1, Increment = 0.5m };
+        status = new Label { Text = "Сканер остановлен", AutoEllipsis = true, Height = 36 };
+        monitoringButton = new Button { FlatStyle = FlatStyle.Flat, Height = 38, Font = new("Segoe UI Semibold", 10, FontStyle.Bold) };
+        log = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Height = 420, Margin = new Padding(0, 8, 0, 8) };
+        operationalSaveDelay = new System.Windows.Forms.Timer { Interval = 700 };
+        operationalSaveDelay.Tick += (_, _) => Save();
+
+        navigationPanel = new Panel { Dock = DockStyle.Left, Width = 235, Padding = new Padding(16, 18, 16, 18) };
+        var navigationList = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false };
+        themeCaption = new Label { Text = "Оформление", Dock = DockStyle.Bottom, Height = 24 };
+        themeButton = new Button { Dock = DockStyle.Bottom, Height = 40, FlatStyle = FlatStyle.Flat };
+        navigationPanel.Controls.Add(navigationList);
+        navigationPanel.Controls.Add(themeCaption);
+        navigationPanel.Controls.Add(themeButton);
+
+        workspace = new Panel { Dock = DockStyle.Fill };
+        topBar = new Panel { Dock = DockStyle.Top, Height = 78, Padding = new Padding(18, 12, 18, 6) };
+        pageTitle = new Label { Dock = DockStyle.Top, Height = 34, Font = new("Segoe UI Semibold", 16, FontStyle.Bold) };
+        headerSubtitle = new Label { Dock = DockStyle.Top, Height = 24, Text = "Приём номеров полок из браузера и печать этикеток" };
+        connectionBadge = new Label { Dock = DockStyle.Right, Width = 190, TextAlign = ContentAlignment.MiddleCenter };
+        topBar.Controls.Add(headerSubtitle);
+        topBar.Controls.Add(pageTitle);
+        topBar.Controls.Add(connectionBadge);
+
+        previewContainer = new Panel { Dock = DockStyle.Right, Width = 380, Padding = new Padding(8, 18, 18, 18) };
+        previewCard = new SurfacePanel { Dock = DockStyle.Fill, Padding = new Padding(16) };
+        previewTitle = new Label { Text = "Предпросмотр этикетки", Dock = DockStyle.Top, Height = 30, Font = new("Segoe UI Semibold", 12, FontStyle.Bold) };
+        previewCanvas = new Panel { Dock = DockStyle.Fill };
+        previewCanvas.Paint += (_, e) => PaintInlinePreview(e.Graphics, previewCanvas.ClientRectangle);
+        testButton = new Button { Text = "Тестовая печать", Dock = DockStyle.Bottom, Height = 40, FlatStyle = FlatStyle.Flat };
+        saveButton = new Button { Text = "Сохранить настройки", Dock = DockStyle.Bottom, Height = 40, FlatStyle = FlatStyle.Flat };
+        previewCard.Controls.Add(previewCanvas);
+        previewCard.Controls.Add(previewTitle);
+        previewCard.Controls.Add(testButton);
+        previewCard.Controls.Add(saveButton);
+        previewContainer.Controls.Add(previewCard);
+
+        foreach (var (key, caption) in new[] { ("home", "Главная"), ("editor", "Редактор этикетки"), ("printer", "Принтер"), ("queue", "Очередь печати"), ("history", "История") })
+        {
+            pages[key] = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoScroll = true, FlowDirection = FlowDirection.TopDown, WrapContents = false, Padding = new Padding(8, 0, 0, 18), Visible = false };
+            workspace.Controls.Add(pages[key]);
+            Nav(navigationList, key, caption);
+        }
+        workspace.Controls.Add(topBar);
+        Controls.Add(workspace);
+        Controls.Add(previewContainer);
+        Controls.Add(navigationPanel);
+
+        Section("home", "Сканер", "Номера полок приходят из расширения браузера на 127.0.0.1:18765.");
+        Field("home", "Состояние", status);
+        Field("home", "Приём номеров", monitoringButton);
+        Field("home", "Автопечать", auto);
+        Section("editor", "Этикетка", "Текст и поля, которые печатаются на этикетке.");
+        Field("editor", "Название ПВЗ", pvz);
+        Field("editor", "Номер для предпросмотра", cell);
+        foreach (var box in new[] { showPvz, showDate, showTime, showSuffix }) Field("editor", "Показывать", box);
+        Section("printer", "Принтер", "Принтер, размер этикетки и защита от повторной печати.");
+        Field("printer", "Принтер", printers);
+        Field("printer", "Размер этикетки, мм", sizes);
+        Field("printer", "Пауза для повторного номера, сек", cooldown);
+        Field("printer", "Смещение по горизонтали, мм", printOffsetX);
+        Section("queue", "Очередь печати", "Задания печатаются по одному; очередь видна в главном окне программы.");
+        Section("history", "Журнал", "События текущего запуска.");
+        pages["history"].Controls.Add(log);
+
+        // The same saves Configure makes: discrete values at once, text and offset after the delay.
+        void Edited(bool delayed)
+        {
+            if (delayed) { operationalSaveDelay.Stop(); operationalSaveDelay.Start(); }
+            else Save();
+            BridgeChanged?.Invoke();
+        }
+        pvz.TextChanged += (_, _) => { if (pvz.Focused) Edited(true); };
+        printOffsetX.ValueChanged += (_, _) => { if (printOffsetX.ContainsFocus) Edited(true); };
+        cooldown.ValueChanged += (_, _) => { if (cooldown.ContainsFocus) Edited(false); };
+        cell.TextChanged += (_, _) => { if (cell.Focused) { SetPreviewCell(cell.Text, "editor"); BridgeChanged?.Invoke(); } };
+        printers.SelectionChangeCommitted += (_, _) => Edited(false);
+        sizes.SelectionChangeCommitted += (_, _) => Edited(false);
+        foreach (var box in new[] { showPvz, showDate, showTime, showSuffix, auto }) box.Click += (_, _) => Edited(false);
+        BridgeChanged += previewCanvas.Invalidate;
+        monitoringButton.Click += (_, _) => ToggleMonitoring();
+        testButton.Click += (_, _) => TestPrint();
+        saveButton.Click += (_, _) => Save();
+        themeButton.Click += (_, _) =>
+        {
+            darkTheme = !darkTheme;
+            try { SettingsTransfer.WriteFileAtomically(themeFile, Encoding.UTF8.GetBytes(darkTheme ? "dark" : "light")); } catch (IOException) { }
+            ApplyTheme();
+        };
+        workspace.Resize += (_, _) => { foreach (var page in pages.Values) ResizeCards(page); };
+
+        LoadConfig();
+        LoadShiftMetrics();
+        RestoreRecentJournal();
+        UpdateMonitoringButton();
+        ApplyTheme();
+        ShowPage("home");
+    }
     internal string MonitoringStatus => status.Text;
     internal bool AutoPrintEnabled => auto.Checked;
     internal bool PrintOzonNamedShelves => printOzonNamedShelves;
