@@ -58,10 +58,8 @@ public class WildberriesModuleTests
     [Fact]
     public async Task RecognizesADrawnNumberThroughTheStandIn()
     {
-        var repo = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!Directory.Exists(Path.Combine(repo.FullName, "stubs"))) repo = repo.Parent!;
         var path = Environment.GetEnvironmentVariable("PATH") ?? "";
-        Environment.SetEnvironmentVariable("PATH", Path.Combine(repo.FullName, "stubs", "bin") + Path.PathSeparator + path);
+        Environment.SetEnvironmentVariable("PATH", Path.Combine(TestSupport.RepositoryRoot, "stubs", "bin") + Path.PathSeparator + path);
         try
         {
             using var module = new WildberriesModule(() => new Rectangle(0, 0, 800, 400), rect =>
