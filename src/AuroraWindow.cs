@@ -50,7 +50,7 @@ public sealed class AuroraWindow : Form
     internal MainWindow Bridge => bridge;
 
     /// <summary>
-    /// Asks for a file in a save or open dialog; null when the user cancels.
+    /// Asks for a file in the given save or open dialog and disposes it; null when the user cancels.
     /// </summary>
     internal Func<FileDialog, string?> ChooseFile { get; set; }
 
@@ -62,7 +62,7 @@ public sealed class AuroraWindow : Form
         var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PVZScannerBridge");
         ozonTaskPreferencesFile = Path.Combine(folder, "ozon-task-preferences.json");
         themeFile = Path.Combine(folder, "theme.txt");
-        ChooseFile = dialog => dialog.ShowDialog(this) == DialogResult.OK ? dialog.FileName : null;
+        ChooseFile = dialog => { using (dialog) return dialog.ShowDialog(this) == DialogResult.OK ? dialog.FileName : null; };
         Text = "FendaNia Scanner";
         ClientSize = new Size(1320, 820);
         MinimumSize = new Size(980, 640);
@@ -81,6 +81,12 @@ public sealed class AuroraWindow : Form
         try { theme = File.Exists(themeFile) && File.ReadAllText(themeFile).Trim() == "dark" ? "dark" : "light"; }
         catch (IOException) { theme = "light"; }
         this.startHidden = startHidden && preferences.StartInTray;
+
+        var menu = new ContextMenuStrip();
+        menu.Items.Add("Открыть", null, (_, _) => ShowApplicationWindow());
+        menu.Items.Add("Выход", null, (_, _) => { exiting = true; Close(); });
+        tray = new NotifyIcon { Icon = SystemIcons.Application, Text = "FendaNia Scanner", ContextMenuStrip = menu, Visible = true };
+        tray.DoubleClick += (_, _) => ShowApplicationWindow();
 
         bridge = new MainWindow();
         _ = bridge.Handle;
@@ -115,11 +121,6 @@ public sealed class AuroraWindow : Form
 
         webView = new WebView2 { Dock = DockStyle.Fill };
         Controls.Add(webView);
-        var menu = new ContextMenuStrip();
-        menu.Items.Add("Открыть", null, (_, _) => ShowApplicationWindow());
-        menu.Items.Add("Выход", null, (_, _) => { exiting = true; Close(); });
-        tray = new NotifyIcon { Icon = SystemIcons.Application, Text = "FendaNia Scanner", ContextMenuStrip = menu, Visible = true };
-        tray.DoubleClick += (_, _) => ShowApplicationWindow();
 
         if (preferences.RememberWindow && preferencesStore.LoadWindowPlacement() is { } placement)
         {
