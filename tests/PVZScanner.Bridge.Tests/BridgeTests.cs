@@ -1,9 +1,9 @@
 /*
  * The bridge (MainWindow) as the program joins it, behind the licence (allowed by the test): a
  * shelf number POSTed the way the browser extension sends it is printed on the CUPS-PDF printer,
- * the same number again within the cooldown is skipped, a number outside an enabled shelf range is
- * skipped, text settings are saved only after the delay, and an older settings file keeps
- * named-shelf printing on.
+ * the same number again within the cooldown is skipped, an empty number is refused, a number
+ * outside an enabled shelf range is skipped, text settings are saved only after the delay, and an
+ * older settings file keeps named-shelf printing on.
  */
 using System.Net;
 using System.Text;
@@ -62,6 +62,7 @@ public class BridgeTests
         await Until(() => Queue(bridge).Length == 2);
         Assert.Equal("skipped", Queue(bridge)[0].GetProperty("status").GetString());
         Assert.Contains("повтор номера", Queue(bridge)[0].GetProperty("details").GetString());
+        Assert.Equal(HttpStatusCode.BadRequest, await PostShelfAsync(http, ""));
         bridge.ShutdownBridge();
     });
 
