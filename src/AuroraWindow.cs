@@ -281,7 +281,8 @@ public sealed class AuroraWindow : Form
             case "updates.check": await updates.CheckAsync(); break;
             case "updates.download": await updates.DownloadAsync(); break;
             case "updates.install":
-                if (updates.InstallVerifiedUpdate()) { bridge.ShutdownBridge(); exiting = true; Close(); }
+                // Closing shuts the bridge down first (OnFormClosed).
+                if (updates.InstallVerifiedUpdate()) { exiting = true; Close(); }
                 break;
             case "preferences": SavePreferences(AppPreferences.ReadFromUi(message.GetProperty("preferences"), preferences)); break;
             case "ozonTasks":
