@@ -27,8 +27,6 @@ public class HostTests
     [Fact]
     public void WildberriesNumberShownInTheRegionIsQueued() => PrintingJobsTests.WithHost(async window =>
     {
-        var path = Environment.GetEnvironmentVariable("PATH") ?? "";
-        Environment.SetEnvironmentVariable("PATH", Path.Combine(RepositoryRoot, "stubs", "bin") + Path.PathSeparator + path);
         using var screen = new Form { FormBorderStyle = FormBorderStyle.None, StartPosition = FormStartPosition.Manual, Bounds = new Rectangle(40, 40, 360, 160), BackColor = Color.White };
         screen.Controls.Add(new Label { Text = "4071", Dock = DockStyle.Fill, ForeColor = Color.Black, Font = new Font(FontFamily.GenericSansSerif, 72, FontStyle.Bold, GraphicsUnit.Pixel) });
         try
@@ -40,10 +38,6 @@ public class HostTests
             await Until(() => PrintingJobsTests.Jobs(window).Any(job => PrintingJobsTests.Code(job) == "4071"), 60);
             Assert.Equal("wildberries", PrintingJobsTests.Jobs(window).First(job => PrintingJobsTests.Code(job) == "4071").GetProperty("marketplace").GetString());
         }
-        finally
-        {
-            Environment.SetEnvironmentVariable("PATH", path);
-            await SendAsync(window, new { type = "marketplace", source = "ozon", enabled = true });
-        }
+        finally { await SendAsync(window, new { type = "marketplace", source = "ozon", enabled = true }); }
     });
 }

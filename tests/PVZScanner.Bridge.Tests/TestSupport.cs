@@ -16,11 +16,15 @@ internal static class TestSupport
 {
     internal static readonly string DataHome = Path.Combine(Path.GetTempPath(), "pvz-tests-" + Guid.NewGuid().ToString("N"));
 
+    /// <summary>
+    /// Also puts the stand-ins of stubs/bin (powershell.exe for OCR) on PATH for the whole run.
+    /// </summary>
     [ModuleInitializer]
     internal static void UseTemporaryDataFolder()
     {
         Directory.CreateDirectory(DataHome);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataHome);
+        Environment.SetEnvironmentVariable("PATH", Path.Combine(RepositoryRoot, "stubs", "bin") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
     }
 
     /// <summary>
@@ -95,7 +99,6 @@ internal static class TestSupport
             UseShellExecute = false
         };
         start.EnvironmentVariables["MONO_IOMAP"] = "all";
-        start.EnvironmentVariables["PATH"] = Path.Combine(RepositoryRoot, "stubs", "bin") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH");
         foreach (var pair in environment ?? new Dictionary<string, string>()) start.EnvironmentVariables[pair.Key] = pair.Value;
         using var process = Process.Start(start)!;
         if (!process.WaitForExit(seconds * 1000)) { process.Kill(); throw new TimeoutException(arguments + " did not finish."); }

@@ -58,25 +58,19 @@ public class WildberriesModuleTests
     [Fact]
     public async Task RecognizesADrawnNumberThroughTheStandIn()
     {
-        var path = Environment.GetEnvironmentVariable("PATH") ?? "";
-        Environment.SetEnvironmentVariable("PATH", Path.Combine(TestSupport.RepositoryRoot, "stubs", "bin") + Path.PathSeparator + path);
-        try
+        using var module = new WildberriesModule(() => new Rectangle(0, 0, 800, 400), rect =>
         {
-            using var module = new WildberriesModule(() => new Rectangle(0, 0, 800, 400), rect =>
-            {
-                var bitmap = new Bitmap(rect.Width, rect.Height);
-                using var graphics = Graphics.FromImage(bitmap);
-                graphics.Clear(Color.White);
-                using var font = new Font(FontFamily.GenericSansSerif, 48, FontStyle.Bold, GraphicsUnit.Pixel);
-                graphics.DrawString("4071", font, Brushes.Black, 20, 15);
-                return bitmap;
-            });
-            Assert.Null(await module.RecognizeRegionAsync(default));
-            module.SetRegion(new Rectangle(100, 100, 260, 90));
-            var result = await module.RecognizeRegionAsync(default);
-            Assert.Equal("4071", result?.Code);
-            Assert.Equal("Распознан номер 4071", result?.Message);
-        }
-        finally { Environment.SetEnvironmentVariable("PATH", path); }
+            var bitmap = new Bitmap(rect.Width, rect.Height);
+            using var graphics = Graphics.FromImage(bitmap);
+            graphics.Clear(Color.White);
+            using var font = new Font(FontFamily.GenericSansSerif, 48, FontStyle.Bold, GraphicsUnit.Pixel);
+            graphics.DrawString("4071", font, Brushes.Black, 20, 15);
+            return bitmap;
+        });
+        Assert.Null(await module.RecognizeRegionAsync(default));
+        module.SetRegion(new Rectangle(100, 100, 260, 90));
+        var result = await module.RecognizeRegionAsync(default);
+        Assert.Equal("4071", result?.Code);
+        Assert.Equal("Распознан номер 4071", result?.Message);
     }
 }
