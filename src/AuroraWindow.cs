@@ -40,7 +40,7 @@ public sealed class AuroraWindow : Form
     private OzonTaskPreferences ozonTaskPreferences;
     private string theme;
     /// <summary>
-    /// Set once by SetVisibleCore when the window starts in the tray, so the first show is skipped.
+    /// True until OnShown hides the window that starts in the tray.
     /// </summary>
     private bool startHidden;
     private bool pageReady, stateScheduled, webViewStarted, tickBusy, exiting, lastRunning;
@@ -81,6 +81,7 @@ public sealed class AuroraWindow : Form
         try { theme = File.Exists(themeFile) && File.ReadAllText(themeFile).Trim() == "dark" ? "dark" : "light"; }
         catch (IOException) { theme = "light"; }
         this.startHidden = startHidden && preferences.StartInTray;
+        if (this.startHidden) { Opacity = 0; ShowInTaskbar = false; }
 
         var menu = new ContextMenuStrip();
         menu.Items.Add("Открыть", null, (_, _) => ShowApplicationWindow());
@@ -157,15 +158,17 @@ public sealed class AuroraWindow : Form
         Activate();
     }
 
-    protected override void SetVisibleCore(bool value)
+    /// <summary>
+    /// A window that starts in the tray is shown once, transparent and off the taskbar, so Shown
+    /// still starts the single-instance activation, and is hidden at once.
+    /// </summary>
+    protected override void OnShown(EventArgs e)
     {
-        if (startHidden)
-        {
-            startHidden = false;
-            if (!IsHandleCreated) CreateHandle();
-            value = false;
-        }
-        base.SetVisibleCore(value);
+        base.OnShown(e);
+        if (!startHidden) return;
+        startHidden = false;
+        Hide();
+        Opacity = 1;
     }
 
     protected override void OnHandleCreated(EventArgs e)
@@ -227,7 +230,11 @@ public sealed class AuroraWindow : Form
         object? reply = null;
         switch (message.GetProperty("type").GetString())
         {
-            case "ready": pageReady = true; break;
+            case "ready":
+                // A preferences file that could not be read is reported once, on the first page.
+                if (!pageReady && preferencesStore.LastLoadError is { } loadError) reply = Notice(loadError);
+                pageReady = true;
+                break;
             case "configure": bridge.Configure(Text("key"), message.GetProperty("value")); break;
             case "toggleMonitoring": bridge.ToggleMonitoring(); break;
             case "testPrint": bridge.TestPrint(); break;
@@ -322,7 +329,7 @@ public sealed class AuroraWindow : Form
         type = "history",
         rows = result.Rows.Select(entry => new
         {
-            at = entry.At.LocalDateTime.ToString("dd.MM.yyyy HH:mm:ss"), code = entry.Code, source = entry.Source,
+            at = entry.At, code = entry.Code, source = entry.Source,
             marketplace = entry.Marketplace, result = entry.Result, resultLabel = entry.ResultLabel, message = entry.Message
         }).ToArray(),
         metrics = result.Metrics,

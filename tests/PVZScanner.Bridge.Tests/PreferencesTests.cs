@@ -1,7 +1,8 @@
 /*
  * App preferences through the host: a preferences message is stored and read back strictly, and a
- * malformed one is refused without touching the stored file; a stored window placement is brought
- * back onto a screen. Ozon new-task alerts through the bridge's listener: a rise of a tab's task
+ * malformed one is refused without touching the stored file; a damaged file is reported to the
+ * page once; a window started in the tray is shown by a second launch; a stored window placement is
+ * brought back onto a screen. Ozon new-task alerts through the bridge's listener: a rise of a tab's task
  * count raises the alert while alerts are allowed, and nothing passes once they are not.
  */
 using System.Collections.Concurrent;
@@ -24,14 +25,16 @@ public class PreferencesTests
     };
 
     /// <summary>
-    /// Runs the body with a window and puts the stored preferences file back afterwards.
+    /// Runs the body with a window, started from the given preferences file when one is given (as
+    /// a --startup launch), and puts the stored preferences file back afterwards.
     /// </summary>
-    private static void WithWindow(Func<AuroraWindow, Task> body) => OnWindowThread(async () =>
+    private static void WithWindow(Func<AuroraWindow, Task> body, string? stored = null) => OnWindowThread(async () =>
     {
         var original = File.Exists(PreferencesFile) ? File.ReadAllBytes(PreferencesFile) : null;
         try
         {
-            using var window = new AuroraWindow(connectChrome: false);
+            if (stored is not null) File.WriteAllText(PreferencesFile, stored);
+            using var window = new AuroraWindow(connectChrome: false, startHidden: stored is not null);
             await body(window);
         }
         finally
@@ -65,6 +68,31 @@ public class PreferencesTests
         await Assert.ThrowsAsync<InvalidDataException>(() => HostTests.SendAsync(window, new { type = "preferences", preferences = Chosen("true") }));
         Assert.Equal(stored, File.ReadAllBytes(PreferencesFile));
     });
+
+    [Fact]
+    public void DamagedPreferencesFileIsReportedOnceToThePage() => WithWindow(async window =>
+    {
+        var notice = Read((await HostTests.SendAsync(window, new { type = "ready" }))!);
+        Assert.Equal("Не удалось прочитать настройки приложения. Используются безопасные значения по умолчанию.", notice.GetProperty("message").GetString());
+        Assert.Null(await HostTests.SendAsync(window, new { type = "ready" }));
+    }, "{ damaged");
+
+    [Fact]
+    public void SecondLaunchShowsTheWindowStartedInTheTray()
+    {
+        var stored = JsonSerializer.Serialize(new { schemaVersion = 1, preferences = new AppPreferences { StartInTray = true } }, AppPreferencesStore.JsonOptions);
+        WithWindow(async window =>
+        {
+            using var primary = SingleInstanceCoordinator.TryAcquire()!;
+            primary.Attach(window);
+            window.Show();
+            await Task.Delay(1000);
+            Assert.False(window.Visible);
+            Assert.Null(SingleInstanceCoordinator.TryAcquire());
+            await Until(() => window.Visible, 10);
+            window.Hide();
+        }, stored);
+    }
 
     [Fact]
     public void StoredPlacementIsBroughtOntoAScreen()
