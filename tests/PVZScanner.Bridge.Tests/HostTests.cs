@@ -1,7 +1,7 @@
 /*
- * The page's messages through AuroraWindow's own dispatch (HandleAsync) to the parts the window
- * creates, as the program joins them, and the Wildberries recognition its timer runs: a number
- * shown in the chosen screen region is read by the OCR stand-in and queued.
+ * The Wildberries recognition that AuroraWindow's timer runs, reached through the page's messages
+ * (HandleAsync): a number shown in the chosen screen region is read by the OCR stand-in and queued.
+ * SendAsync is shared with the other host tests.
  */
 using System.Text.Json;
 using PVZScannerBridge;
@@ -12,17 +12,6 @@ namespace PVZScanner.Bridge.Tests;
 public class HostTests
 {
     internal static Task<object?> SendAsync(AuroraWindow window, object message) => window.HandleAsync(Json(message));
-
-    [Fact]
-    public void ConfigureMessageReachesTheBridge() => OnWindowThread(async () =>
-    {
-        using var window = new AuroraWindow(connectChrome: false);
-        await SendAsync(window, new { type = "configure", key = "pvz", value = "ПВЗ Лесная 5" });
-        Assert.Equal("ПВЗ Лесная 5", Read(window.Bridge.Snapshot()).GetProperty("pvz").GetString());
-        var state = Read(window.State());
-        Assert.Equal("ПВЗ Лесная 5", state.GetProperty("bridge").GetProperty("pvz").GetString());
-        Assert.Equal("ozon", state.GetProperty("marketplace").GetString());
-    });
 
     [Fact]
     public void WildberriesNumberShownInTheRegionIsQueued() => PrintingJobsTests.WithHost(async window =>

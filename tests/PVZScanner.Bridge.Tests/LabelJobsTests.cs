@@ -1,8 +1,8 @@
 /*
  * Shelf batches and the code generator through the page's messages (AuroraWindow.HandleAsync): a
  * range batch queues and sends one job per shelf, its preview is a label of the paper size, a list
- * without numbers is refused, a QR label is previewed and printed, requests that break the
- * generator's rules are refused, and the generator self-test of the built program passes.
+ * without numbers is refused, a QR label is previewed and printed to the PDF printer, requests that
+ * break the generator's rules are refused, and the generator self-test of the built program passes.
  */
 using System.Text;
 using System.Text.Json;
@@ -57,8 +57,12 @@ public class LabelJobsTests
         var preview = Read((await SendAsync(window, new { type = "generator.preview", request }))!);
         Assert.Equal("generatorPreview", preview.GetProperty("type").GetString());
         Assert.Equal(new Size(320, 320), PngSize(preview));
+        var printed = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "PDF");
+        var start = DateTime.UtcNow.AddSeconds(-1);
         var notice = Read((await SendAsync(window, new { type = "generator.print", request }))!);
         Assert.Equal("Этикетка передана на печать.", notice.GetProperty("message").GetString());
+        // The CUPS-PDF printer writes the printed label to ~/PDF.
+        await Until(() => Directory.Exists(printed) && Directory.GetFiles(printed, "*.pdf").Any(file => File.GetLastWriteTimeUtc(file) >= start), 60);
     });
 
     [Fact]

@@ -51,6 +51,7 @@ public sealed class UpdateClientTests : IDisposable
         await client.CheckAsync();
         var state = Read(client);
         Assert.True(state.GetProperty("error").GetBoolean());
+        Assert.Equal("Цифровая подпись обновления недействительна. Установка запрещена.", state.GetProperty("message").GetString());
         Assert.False(state.GetProperty("updateAvailable").GetBoolean());
         Assert.Equal("", state.GetProperty("newVersion").GetString());
     }
@@ -65,6 +66,7 @@ public sealed class UpdateClientTests : IDisposable
         await client.DownloadAsync();
         var state = Read(client);
         Assert.True(state.GetProperty("error").GetBoolean());
+        Assert.Equal("Ошибка проверки SHA-256: файл повреждён или подменён.", state.GetProperty("message").GetString());
         Assert.False(state.GetProperty("downloadReady").GetBoolean());
         Assert.Empty(Directory.GetFiles(directory, "*.exe"));
         Assert.Empty(Directory.GetFiles(directory, "*.part"));

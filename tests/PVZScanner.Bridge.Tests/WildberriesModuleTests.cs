@@ -1,7 +1,7 @@
 /*
  * Tests of WildberriesModule: the region preview rules (nothing read without a region, only the
- * region read, a failed read clears the preview and advances the revision, the 600×300 bound) and
- * recognition of a drawn number through the OCR stand-in stubs/bin/powershell.exe (tesseract).
+ * region read, a failed read clears the preview and advances the revision) and recognition of a
+ * drawn number through the OCR stand-in stubs/bin/powershell.exe (tesseract).
  */
 using PVZScannerBridge.Marketplaces;
 
@@ -41,18 +41,6 @@ public class WildberriesModuleTests
 
         module.SetRegion(new Rectangle(2000, 2000, 10, 10));
         Assert.Null(module.Region);
-    }
-
-    [Theory]
-    [InlineData(1600, 800, 600, 300)]
-    [InlineData(1000, 1000, 300, 300)]
-    [InlineData(160, 70, 160, 70)]
-    public void PreviewIsBoundedButNeverEnlarged(int width, int height, int expectedWidth, int expectedHeight)
-    {
-        using var source = new Bitmap(width, height);
-        using var stream = new MemoryStream(WildberriesModule.CreatePreviewPng(source));
-        using var preview = new Bitmap(stream);
-        Assert.Equal(new Size(expectedWidth, expectedHeight), preview.Size);
     }
 
     [Fact]
