@@ -33,7 +33,11 @@ public class PreferencesTests
         var original = File.Exists(PreferencesFile) ? File.ReadAllBytes(PreferencesFile) : null;
         try
         {
-            if (stored is not null) File.WriteAllText(PreferencesFile, stored);
+            if (stored is not null)
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(PreferencesFile)!);
+                File.WriteAllText(PreferencesFile, stored);
+            }
             using var window = new AuroraWindow(connectChrome: false, startHidden: stored is not null);
             await body(window);
         }
