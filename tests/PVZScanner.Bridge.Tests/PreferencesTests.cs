@@ -2,8 +2,8 @@
  * App preferences through the host: a preferences message is stored and read back strictly, and a
  * malformed one is refused without touching the stored file; a damaged file is reported to the
  * page once; a window started in the tray is shown by a second launch; a stored window placement is
- * brought back onto a screen. Ozon new-task alerts through the bridge's listener: a rise of a tab's task
- * count raises the alert while alerts are allowed, and nothing passes once they are not.
+ * brought back onto a screen. Ozon new-task alerts through the bridge's listener: a rise of a tab's
+ * task count raises the alert while alerts are allowed, and nothing passes once they are not.
  */
 using System.Collections.Concurrent;
 using System.Net;
