@@ -76,7 +76,7 @@ internal static class ChromeSetup
     {
         var ready = false; var error = ""; var installed = "";
         try { installed = ValidateExtension(ExtensionFolder); ready = true; }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException or InvalidOperationException or KeyNotFoundException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException or InvalidOperationException or KeyNotFoundException or InvalidDataException)
         { error = "Файлы расширения недоступны. Переустановите Scanner, не удаляя лицензию и настройки."; }
         var chrome = DetectBrowser("chrome") is not null; var yandex = DetectBrowser("yandex") is not null;
         // Each per-browser "found" flag is the Chrome result for "chrome" and the Yandex result

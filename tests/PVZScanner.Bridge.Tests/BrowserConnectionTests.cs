@@ -1,8 +1,9 @@
 /*
  * Browser connection: a copy of the extension folder holding another extension or missing a file
  * is refused, a browser is launched only from an absolute path to its own executable with its
- * extensions page, the wizard's snapshot lists both browsers, and only an existing absolute
- * FendaNia.Connect.exe is taken as the Connect program.
+ * extensions page, the wizard's snapshot lists both browsers and reports another extension in its
+ * folder as not ready, and only an existing absolute FendaNia.Connect.exe is taken as the Connect
+ * program.
  */
 using PVZScannerBridge;
 using static PVZScanner.Bridge.Tests.TestSupport;
@@ -39,7 +40,7 @@ public class BrowserConnectionTests
     }
 
     [Fact]
-    public void WizardSnapshotListsBothBrowsersAndTheReadyExtension()
+    public void WizardSnapshotListsBothBrowsersAndWhetherTheExtensionIsReady()
     {
         var chrome = Read(ChromeSetup.Snapshot(true, "yandex"));
         Assert.True(chrome.GetProperty("extensionReady").GetBoolean());
@@ -48,6 +49,17 @@ public class BrowserConnectionTests
         var browsers = chrome.GetProperty("browsers").EnumerateArray()
             .Select(browser => browser.GetProperty("id").GetString() + " " + browser.GetProperty("extensionsUrl").GetString());
         Assert.Equal(new[] { "chrome chrome://extensions/", "yandex browser://extensions/" }, browsers);
+
+        var manifest = Path.Combine(ChromeSetup.ExtensionFolder, "manifest.json");
+        var original = File.ReadAllText(manifest);
+        try
+        {
+            File.WriteAllText(manifest, original.Replace("\"FendaNia Scanner\"", "\"Other Extension\""));
+            var other = Read(ChromeSetup.Snapshot());
+            Assert.False(other.GetProperty("extensionReady").GetBoolean());
+            Assert.StartsWith("Файлы расширения недоступны.", other.GetProperty("error").GetString());
+        }
+        finally { File.WriteAllText(manifest, original); }
     }
 
     [Fact]
