@@ -64,7 +64,8 @@ internal static class Program
         catch (Exception ex)
         {
             // Self-test runs only write the log and return 1, so no modal notice blocks them.
-            if (args.Length == 1 && args[0] is "--chrome-wizard-self-test" or "--chrome-ui-self-test")
+            if (args.Length == 1 && args[0] is "--chrome-wizard-self-test" or "--chrome-ui-self-test"
+                || args.Length == 2 && args[0] is "--settings-native-self-test" or "--generator-self-test" or "--marketplace-self-test")
             {
                 WriteCrash(ex);
                 return 1;

@@ -2,7 +2,7 @@
  * The program's self-test switches through the built executable: the browser wizard check, the
  * native settings window, the marketplace check (with the OCR stand-in on PATH) and the wizard
  * page itself, opened by the WebView2 stand-in in headless Chromium until it reports
- * chromeSetupReady.
+ * chromeSetupReady. A self-test that fails by throwing returns 1 without a dialog.
  */
 using System.Text.Json;
 using static PVZScanner.Bridge.Tests.TestSupport;
@@ -25,6 +25,10 @@ public class ProgramSwitchTests
             Assert.True(document.RootElement.GetProperty("passed").GetBoolean());
         }
     }
+
+    [Fact]
+    public void SelfTestThatThrowsReturnsOneWithoutADialog() =>
+        Assert.Equal(1, RunProgram("--settings-native-self-test \"" + DataHome + "\"", 60));
 
     [Fact]
     public void WizardPageReportsReadyInTheBrowser()
