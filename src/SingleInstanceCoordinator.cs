@@ -19,7 +19,17 @@ internal sealed class SingleInstanceCoordinator : IDisposable
     {
         const string mutexName = @"Global\FendaNiaScanner.PrimaryApplication.2026";
         const string activationName = @"Global\FendaNiaScanner.ActivatePrimary.2026";
-        var mutex = new Mutex(true, mutexName, out var ownsMutex);
+        Mutex mutex;
+        bool ownsMutex;
+        try { mutex = new Mutex(true, mutexName, out ownsMutex); }
+        catch (UnauthorizedAccessException)
+        {
+            // Another user's copy holds the mutex with rights this user lacks, so this is a second
+            // copy too.
+            if (activateExisting)
+                NotifyPrimary();
+            return null;
+        }
         if (!ownsMutex)
         {
             mutex.Dispose();
