@@ -56,14 +56,19 @@ internal sealed record SentShelfLabel(
     {
         // Takes the restored label only if it is valid and at least as recent as the queued one,
         // so an equal timestamp goes to the restored label.
-        if (metrics.TryGetProperty("lastSentShelf", out JsonElement lastSentShelf) &&
-            JsonSerializer.Deserialize<SentShelfLabel>(lastSentShelf) is { } restored &&
-            restored.IsValid &&
-            (queued is null || restored.SentAt >= queued.SentAt))
+        try
         {
-            return restored;
+            if (metrics.TryGetProperty("lastSentShelf", out JsonElement lastSentShelf) &&
+                JsonSerializer.Deserialize<SentShelfLabel>(lastSentShelf) is { } restored &&
+                restored.IsValid &&
+                (queued is null || restored.SentAt >= queued.SentAt))
+            {
+                return restored;
+            }
         }
-        // This path also covers a metrics object that has no lastSentShelf property.
+        catch (JsonException) { }
+        // This path also covers a metrics object that has no lastSentShelf property, or one whose
+        // fields have the wrong JSON type.
         return queued;
     }
 
@@ -125,7 +130,8 @@ internal sealed class PrintJobQueue
                 if (interrupted) Save();
             }
         }
-        catch { }
+        // An unreadable file is moved aside, so the next Save cannot overwrite the jobs it holds.
+        catch { try { File.Move(path, $"{path}.{DateTime.Now:yyyyMMddHHmmss}.unreadable"); } catch { } }
     }
 
     public PrintJobEntry Add(

@@ -4,6 +4,7 @@
  * job failed for want of a printer (a settings backup naming a printer this computer lacks) is
  * retried as a new attempt, switching the marketplace cancels the old source's
  * pending automatic job, the last shelf is reprinted, and without a licence monitoring stays off.
+ * A queue file that cannot be read is moved aside, not overwritten by the next change.
  * The host helpers here are shared with LabelJobsTests and HistoryTests.
  */
 using System.Net;
@@ -123,6 +124,18 @@ public class PrintingJobsTests
         var repeat = Jobs(window)[0];
         Assert.Equal((code, "Повтор", "sent"), (Code(repeat), Source(repeat), Status(repeat)));
     });
+
+    [Fact]
+    public void UnreadableQueueFileIsMovedAsideAndKept()
+    {
+        var folder = Path.Combine(DataHome, "queue-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        var path = Path.Combine(folder, "print_queue.json");
+        const string stored = "[{\"Code\":\"555-1\",\"Status\":\"sent\",\"Attempts\":\"2\"}]";
+        File.WriteAllText(path, stored);
+        new PrintJobQueue(path).Add("556-1", "Вручную");
+        Assert.Equal(stored, File.ReadAllText(Assert.Single(Directory.GetFiles(folder, "*.unreadable"))));
+    }
 
     [Fact]
     public void WithoutALicenceMonitoringStaysOff() => WithHost(async window =>
