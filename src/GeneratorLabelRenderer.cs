@@ -208,7 +208,7 @@ static class GeneratorLabelRenderer
                 e.Graphics.PageUnit = GraphicsUnit.Display;
                 // The true flag is passed only for an exact 210 by 297 paper. The image is drawn
                 // into whatever rectangle this call returns.
-                destination = Fix2LabelRenderer.GetPrintPageBounds(e.PageBounds, printable, e.Graphics.VisibleClipBounds, widthMm == 210 && heightMm == 297, (float)printOffsetXmm);
+                destination = ShelfLabelRenderer.GetPrintPageBounds(e.PageBounds, printable, e.Graphics.VisibleClipBounds, widthMm == 210 && heightMm == 297, (float)printOffsetXmm);
                 e.Graphics.InterpolationMode = InterpolationMode.NearestNeighbor;
                 // Nearest-neighbour sampling with half-pixel offset keeps the bar edges hard when
                 // the bitmap is scaled to the page.

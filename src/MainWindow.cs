@@ -41,9 +41,9 @@ public sealed class MainWindow : Form
     /// Configure and LoadConfig clamp the percents to 60–150, and ApplyConfiguration takes them as
     /// given.
     /// </summary>
-    Fix2LabelRenderer.TextStyleSpec titleTextStyle;
-    Fix2LabelRenderer.TextStyleSpec numberTextStyle;
-    Fix2LabelRenderer.TextStyleSpec footerTextStyle;
+    ShelfLabelRenderer.TextStyleSpec titleTextStyle;
+    ShelfLabelRenderer.TextStyleSpec numberTextStyle;
+    ShelfLabelRenderer.TextStyleSpec footerTextStyle;
     int titleScalePercent, numberScalePercent, footerScalePercent;
     readonly CheckBox showPvz, showDate, showTime, wrapPvz, showSuffix;
     readonly NumericUpDown fontPvzPt, safeTextWidth;
@@ -445,7 +445,7 @@ public sealed class MainWindow : Form
     internal bool ApplyImportedOperationalSettings(IReadOnlyDictionary<string, JsonElement> values)
     {
         // Every style object needs all four properties: align, bold, italic and underline.
-        static Fix2LabelRenderer.TextStyleSpec Style(JsonElement value) => new(
+        static ShelfLabelRenderer.TextStyleSpec Style(JsonElement value) => new(
             value.GetProperty("align").GetString()!,
             value.GetProperty("bold").GetBoolean(),
             value.GetProperty("italic").GetBoolean(),
@@ -842,7 +842,7 @@ public sealed class MainWindow : Form
                 g.PageUnit = GraphicsUnit.Pixel;
                 // scale * 25.4 / 100 turns pixels per millimetre into pixels per hundredth of an
                 // inch: 4 px/mm becomes 1.016.
-                Fix2LabelRenderer.Draw(g, new(0, 0, preview.Width, preview.Height), displayCode, widthMm, isA4,
+                ShelfLabelRenderer.Draw(g, new(0, 0, preview.Width, preview.Height), displayCode, widthMm, isA4,
                     pvz.Text, showPvz.Checked, showDate.Checked, showTime.Checked, DateTime.Now, scale * 25.4f / 100f,
                     null, titleTextStyle, numberTextStyle, footerTextStyle, titleScalePercent, numberScalePercent, footerScalePercent);
             }
@@ -1176,7 +1176,7 @@ public sealed class MainWindow : Form
             showDate.Checked, showTime.Checked, now.ToString(showTime.Checked ? "yyyyMMddHHmm" : "yyyyMMdd"));
         if (cachedPreviewKey == key && cachedPreviewPng is not null) return cachedPreviewPng;
         var (widthMm, heightMm, isA4) = CurrentPaper();
-        using var result = Fix2LabelRenderer.Render(widthMm, heightMm, isA4, pvz.Text,
+        using var result = ShelfLabelRenderer.Render(widthMm, heightMm, isA4, pvz.Text,
             FormatCellCode(cell.Text, showSuffix.Checked), showPvz.Checked, showDate.Checked,
             showTime.Checked, now, titleTextStyle, numberTextStyle, footerTextStyle,
             titleScalePercent, numberScalePercent, footerScalePercent);
@@ -2063,9 +2063,9 @@ public sealed class MainWindow : Form
                 clip = g.VisibleClipBounds;
                 // The label rectangle comes from page bounds, printable area and clip in display
                 // units, shifted by the operator's horizontal offset in millimetres.
-                localPage = Fix2LabelRenderer.GetPrintPageBounds(
+                localPage = ShelfLabelRenderer.GetPrintPageBounds(
                     e.PageBounds, printable, clip, isA4, (float)printOffsetX.Value);
-                Fix2LabelRenderer.Draw(g, localPage, code, width, isA4, pvz.Text, showPvz.Checked, showDate.Checked, showTime.Checked, printedAt, 1f, clip, titleTextStyle, numberTextStyle, footerTextStyle, titleScalePercent, numberScalePercent, footerScalePercent);
+                ShelfLabelRenderer.Draw(g, localPage, code, width, isA4, pvz.Text, showPvz.Checked, showDate.Checked, showTime.Checked, printedAt, 1f, clip, titleTextStyle, numberTextStyle, footerTextStyle, titleScalePercent, numberScalePercent, footerScalePercent);
             }
             finally { g.Restore(originalState); }
 
@@ -2103,7 +2103,7 @@ public sealed class MainWindow : Form
     private void PaintInlinePreview(Graphics g, Rectangle area)
     {
         var (w, h, isA4) = CurrentPaper();
-        using var result = Fix2LabelRenderer.Render(w, h, isA4, pvz.Text, FormatCellCode(cell.Text, showSuffix.Checked), showPvz.Checked, showDate.Checked, showTime.Checked, DateTime.Now, titleTextStyle, numberTextStyle, footerTextStyle, titleScalePercent, numberScalePercent, footerScalePercent);
+        using var result = ShelfLabelRenderer.Render(w, h, isA4, pvz.Text, FormatCellCode(cell.Text, showSuffix.Checked), showPvz.Checked, showDate.Checked, showTime.Checked, DateTime.Now, titleTextStyle, numberTextStyle, footerTextStyle, titleScalePercent, numberScalePercent, footerScalePercent);
         var scale = Math.Min(Math.Max(1f, area.Width - 28) / result.Image.Width, Math.Max(1f, area.Height - 28) / result.Image.Height);
         var renderWidth = result.Image.Width * scale; var renderHeight = result.Image.Height * scale;
         g.DrawImage(result.Image, (area.Width - renderWidth) / 2, (area.Height - renderHeight) / 2, renderWidth, renderHeight);
@@ -2240,6 +2240,6 @@ public sealed class MainWindow : Form
     /// PrintOzonNamedShelves starts as true, so such files keep named-shelf printing on, while
     /// AutoPrintEnabled starts as false.
     /// </summary>
-    private record Config(string? Printer, string? Size, string? Pvz, bool ShowPvz, bool ShowDate, int Cooldown, bool? ShowSuffix, int? FontPvzPt = null, bool? PvzFontOnly = null, int? SafeTextWidthPercent = null, bool? ShowTime = null, bool? WrapPvz = null, decimal? PrintOffsetXmm = null, int? TextScalePercent = null, Fix2LabelRenderer.TextStyleSpec? TitleStyle = null, Fix2LabelRenderer.TextStyleSpec? NumberStyle = null, Fix2LabelRenderer.TextStyleSpec? FooterStyle = null, int? TitleScalePercent = null, int? NumberScalePercent = null, int? FooterScalePercent = null, bool? ShelfRangeEnabled = null, int? ShelfRangeStart = null, int? ShelfRangeEnd = null, bool? DuplicateProtectionEnabled = null)
+    private record Config(string? Printer, string? Size, string? Pvz, bool ShowPvz, bool ShowDate, int Cooldown, bool? ShowSuffix, int? FontPvzPt = null, bool? PvzFontOnly = null, int? SafeTextWidthPercent = null, bool? ShowTime = null, bool? WrapPvz = null, decimal? PrintOffsetXmm = null, int? TextScalePercent = null, ShelfLabelRenderer.TextStyleSpec? TitleStyle = null, ShelfLabelRenderer.TextStyleSpec? NumberStyle = null, ShelfLabelRenderer.TextStyleSpec? FooterStyle = null, int? TitleScalePercent = null, int? NumberScalePercent = null, int? FooterScalePercent = null, bool? ShelfRangeEnabled = null, int? ShelfRangeStart = null, int? ShelfRangeEnd = null, bool? DuplicateProtectionEnabled = null)
     { public bool PvzNameDefaultUpdated { get; init; } public bool AutoPrintEnabled { get; init; } public bool PrintOzonNamedShelves { get; init; } = true; }
 }

@@ -12,7 +12,7 @@ using System.Drawing.Drawing2D;
 
 namespace PVZScannerBridge;
 
-internal static class Fix2LabelRenderer
+internal static class ShelfLabelRenderer
 {
     /// <summary>
     /// DrawGlyphText trims Align and compares it case-insensitively: "left" and "right" are
@@ -183,7 +183,7 @@ internal static class Fix2LabelRenderer
         footerStyle ??= new("center");
         // 1.968504 hundredths of an inch is 0.5 mm. For non-A4 labels this margin is cut from
         // every side, about 5.9 px on the bitmap.
-        float fix2NudgeYUnits = 1.968504f * unitsPerHundredthInch;
+        float marginUnits = 1.968504f * unitsPerHundredthInch;
         RectangleF paper = bounds;
         // On A4 the label uses a block inset 12% from the left and top, 76% of the page width and
         // 55% of its height. For a 210 mm width that block is 159.6 mm wide.
@@ -195,10 +195,10 @@ internal static class Fix2LabelRenderer
                 paper.Height * 0.55f
             )
             : RectangleF.FromLTRB(
-                paper.Left + fix2NudgeYUnits,
-                paper.Top + fix2NudgeYUnits,
-                paper.Right - fix2NudgeYUnits,
-                paper.Bottom - fix2NudgeYUnits
+                paper.Left + marginUnits,
+                paper.Top + marginUnits,
+                paper.Right - marginUnits,
+                paper.Bottom - marginUnits
             );
         RectangleF textClip = printableArea;
         // The text clip narrows to the printer's printable area only when the overlap is at least
