@@ -23,8 +23,6 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Win32;
 
-using Cv = System.Collections.Generic.Dictionary<string, System.Text.Json.JsonElement>;
-
 namespace PVZScannerBridge;
 
 internal sealed class ScannerStatisticsClient : IDisposable
