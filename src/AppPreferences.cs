@@ -175,10 +175,10 @@ internal sealed record WindowPlacement(
         foreach (var area in areas)
         {
             var overlap = Rectangle.Intersect(requested, area);
-            var area2 = (long)Math.Max(0, overlap.Width) * Math.Max(0, overlap.Height);
-            if (area2 > bestOverlap)
+            var overlapArea = (long)Math.Max(0, overlap.Width) * Math.Max(0, overlap.Height);
+            if (overlapArea > bestOverlap)
             {
-                bestOverlap = area2;
+                bestOverlap = overlapArea;
                 selected = area;
             }
         }

@@ -47,10 +47,10 @@ static class GeneratorLabelRenderer
             int padding = Math.Max(8, (int)Math.Round(widthDots * 0.038));
             // The flag is true when Market is anything other than the string universal, and only
             // then is the header band reserved and drawn.
-            bool universal = request.Market != "universal";
+            bool hasHeader = request.Market != "universal";
             // Band heights have three tiers: labels up to 20 mm tall, labels at least 120 mm tall,
             // and everything in between.
-            int headerHeight = universal ? (heightMm <= 20 ? 15 : heightMm >= 120 ? 52 : 26) : 0;
+            int headerHeight = hasHeader ? (heightMm <= 20 ? 15 : heightMm >= 120 ? 52 : 26) : 0;
             int captionHeight = request.Caption ? (heightMm <= 20 ? 19 : heightMm >= 120 ? 44 : 25) : 0;
             int demoHeight = request.IsDemo ? (heightMm <= 20 ? 13 : heightMm >= 120 ? 32 : 18) : 0;
             // Content is what remains once the padding and all enabled bands are removed. For
@@ -62,7 +62,7 @@ static class GeneratorLabelRenderer
             if (content.Width < 30 || content.Height < 28)
                 throw new ArgumentException("Для этого оформления выберите этикетку большего размера.");
 
-            if (universal)
+            if (hasHeader)
             {
                 using var primaryFont = new Font("Arial", heightMm <= 20 ? 6.1f : heightMm >= 120 ? 23 : 9, FontStyle.Bold, GraphicsUnit.Pixel);
                 using var secondaryFont = new Font("Arial", heightMm <= 20 ? 5.0f : heightMm >= 120 ? 17 : 7.4f, FontStyle.Regular, GraphicsUnit.Pixel);

@@ -1788,7 +1788,7 @@ public sealed class MainWindow : Form
             browserSignals.ObserveStatus(userAgent, source, tab, visible, focused, client, statusTicks);
             ctx.Response.Headers["Cache-Control"] = "no-store";
             var detection = browserSignals.Detect(statusTicks, running, Marketplaces.ActiveSource);
-            var extensionSource = detection.Id;
+            var activeBrowser = detection.Id;
             var json = JsonSerializer.Serialize(new
             {
                 active = running,
@@ -1803,9 +1803,9 @@ public sealed class MainWindow : Form
                 {
                     yandex = Marketplaces.YandexSession
                 },
-                activeBrowserId = extensionSource,
+                activeBrowserId = activeBrowser,
                 activeBrowserEvidence = detection.Evidence,
-                activeBrowserName = extensionSource == null ? null : BrowserSupport.Name(extensionSource)
+                activeBrowserName = activeBrowser == null ? null : BrowserSupport.Name(activeBrowser)
             });
             var jsonBytes = System.Text.Encoding.UTF8.GetBytes(json);
             ctx.Response.ContentType = "application/json; charset=utf-8";
@@ -1832,16 +1832,16 @@ public sealed class MainWindow : Form
         }
 
         using var sr = new StreamReader(ctx.Request.InputStream, Encoding.UTF8);
-        var b = await sr.ReadToEndAsync();
+        var body = await sr.ReadToEndAsync();
 
-        if (b.Length > 4096)
+        if (body.Length > 4096)
         {
             ctx.Response.StatusCode = 413;
             ctx.Response.Close();
             return;
         }
 
-        using var doc = JsonDocument.Parse(b);
+        using var doc = JsonDocument.Parse(body);
 
         // Missing source preserves the existing Ozon extension contract.
         var authenticatedSource = doc.RootElement.TryGetProperty("source", out var sourceProperty) ? sourceProperty.GetString() ?? "" : "ozon";
@@ -1874,7 +1874,6 @@ public sealed class MainWindow : Form
             return;
         }
 
-        var session = authenticatedSession;
         var id = "";
         var shelfText = "";
         var previousShelfText = "";
@@ -1938,7 +1937,7 @@ public sealed class MainWindow : Form
         }
 
         if (shelfText != previousShelfText
-            && !ReceiveMarketplace(authenticatedSource, shelfText, id, session, ctx.Request.UserAgent,
+            && !ReceiveMarketplace(authenticatedSource, shelfText, id, authenticatedSession, ctx.Request.UserAgent,
                 DateTimeOffset.FromUnixTimeMilliseconds(sentAtValue).UtcDateTime.Ticks, tabId, isOzonOutboundNumber))
         {
             // 403 when the license is the reason, otherwise 409 (for example a stale ticket or
@@ -2192,42 +2191,42 @@ public sealed class MainWindow : Form
                 return;
             }
 
-            var j = JsonSerializer.Deserialize<Config>(File.ReadAllText(path));
-            if (j is null) return;
+            var stored = JsonSerializer.Deserialize<Config>(File.ReadAllText(path));
+            if (stored is null) return;
 
-            if (j.Printer is not null && printers.Items.Contains(j.Printer)) printers.SelectedItem = j.Printer;
+            if (stored.Printer is not null && printers.Items.Contains(stored.Printer)) printers.SelectedItem = stored.Printer;
             else if (printers.Items.Count > 0) printers.SelectedIndex = 0;
 
-            if (j.Size is not null && sizes.Items.Contains(j.Size))
-                sizes.SelectedItem = j.Size;
+            if (stored.Size is not null && sizes.Items.Contains(stored.Size))
+                sizes.SelectedItem = stored.Size;
             // A file still holding one older default name, written before PvzNameDefaultUpdated
             // existed, gets the current default instead.
-            if (j.Pvz is "НОВОАЛЕКСАНДРОВСК_15" && j.PvzNameDefaultUpdated != true)
+            if (stored.Pvz is "НОВОАЛЕКСАНДРОВСК_15" && stored.PvzNameDefaultUpdated != true)
                 pvz.Text = DefaultPvzName;
             else
-                pvz.Text = j.Pvz ?? DefaultPvzName;
-            auto.Checked = j.AutoPrintEnabled;
-            printOzonNamedShelves = j.PrintOzonNamedShelves;
-            showPvz.Checked = j.ShowPvz;
-            showDate.Checked = j.ShowDate;
-            showTime.Checked = j.ShowTime ?? true;
+                pvz.Text = stored.Pvz ?? DefaultPvzName;
+            auto.Checked = stored.AutoPrintEnabled;
+            printOzonNamedShelves = stored.PrintOzonNamedShelves;
+            showPvz.Checked = stored.ShowPvz;
+            showDate.Checked = stored.ShowDate;
+            showTime.Checked = stored.ShowTime ?? true;
             wrapPvz.Checked = false;
-            cooldown.Value = Math.Clamp(j.Cooldown, 1, 60);
-            duplicateProtectionEnabled = j.DuplicateProtectionEnabled ?? true;
-            shelfRangeEnabled = j.ShelfRangeEnabled ?? false;
-            shelfRangeStart = Math.Clamp(j.ShelfRangeStart ?? 121, 1, 999999);
-            shelfRangeEnd = Math.Clamp(j.ShelfRangeEnd ?? 0, 0, 999999);
-            showSuffix.Checked = j.ShowSuffix ?? true;
+            cooldown.Value = Math.Clamp(stored.Cooldown, 1, 60);
+            duplicateProtectionEnabled = stored.DuplicateProtectionEnabled ?? true;
+            shelfRangeEnabled = stored.ShelfRangeEnabled ?? false;
+            shelfRangeStart = Math.Clamp(stored.ShelfRangeStart ?? 121, 1, 999999);
+            shelfRangeEnd = Math.Clamp(stored.ShelfRangeEnd ?? 0, 0, 999999);
+            showSuffix.Checked = stored.ShowSuffix ?? true;
             fontPvzPt.Value = 12;
             safeTextWidth.Value = 90;
-            printOffsetX.Value = Math.Clamp(j.PrintOffsetXmm ?? 0m, -6m, 6m);
+            printOffsetX.Value = Math.Clamp(stored.PrintOffsetXmm ?? 0m, -6m, 6m);
             textScale.Value = 125;
-            titleTextStyle = j.TitleStyle ?? new("center", false, false, false);
-            numberTextStyle = j.NumberStyle ?? new("center", true, false, false);
-            footerTextStyle = j.FooterStyle ?? new("center", false, false, false);
-            titleScalePercent = Math.Clamp(j.TitleScalePercent ?? 100, 60, 150);
-            numberScalePercent = Math.Clamp(j.NumberScalePercent ?? 100, 60, 150);
-            footerScalePercent = Math.Clamp(j.FooterScalePercent ?? 100, 60, 150);
+            titleTextStyle = stored.TitleStyle ?? new("center", false, false, false);
+            numberTextStyle = stored.NumberStyle ?? new("center", true, false, false);
+            footerTextStyle = stored.FooterStyle ?? new("center", false, false, false);
+            titleScalePercent = Math.Clamp(stored.TitleScalePercent ?? 100, 60, 150);
+            numberScalePercent = Math.Clamp(stored.NumberScalePercent ?? 100, 60, 150);
+            footerScalePercent = Math.Clamp(stored.FooterScalePercent ?? 100, 60, 150);
         }
         catch (Exception ex)
         {

@@ -42,17 +42,17 @@ internal static class Program
                 return testWindow.ChromeUiTestPassed ? 0 : 1;
             }
             // Any of the three connect switches turns on the browser connection.
-            bool connectYandex = args.Length == 1 && args[0] is "--connect-chrome" or "--connect-yandex" or "--connect-browsers";
+            bool connectBrowser = args.Length == 1 && args[0] is "--connect-chrome" or "--connect-yandex" or "--connect-browsers";
             bool startupWindow = args.Length == 1 && args[0] == "--startup";
             // Unknown or extra arguments land in the catch below, which reports them and returns
             // 1.
-            if (args.Length != 0 && (!connectYandex && !startupWindow)) throw new ArgumentException("Неизвестный параметр запуска FendaNia Scanner.");
+            if (args.Length != 0 && (!connectBrowser && !startupWindow)) throw new ArgumentException("Неизвестный параметр запуска FendaNia Scanner.");
             using SingleInstanceCoordinator? instance = SingleInstanceCoordinator.TryAcquire(!startupWindow);
             // A null coordinator means the lock is held elsewhere, and this process exits with 0.
             if (instance is null) return 0;
             if (!IsPortableTest) ShellIcons.RefreshCurrentUser(false);
             using AuroraWindow window = new(
-                connectYandex,
+                connectBrowser,
                 initialSettingsPage: args.Length == 1 && args[0] == "--connect-yandex" ? "yandex"
                     : args.Length == 1 && args[0] == "--connect-chrome" ? "chrome"
                     : null,

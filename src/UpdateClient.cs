@@ -360,11 +360,11 @@ internal sealed class UpdateClient : IDisposable
             parsed.SizeBytes < 1024 || parsed.SizeBytes > MaxInstallerBytes ||
             parsed.Notes is null || parsed.Notes.Length > MaxNotes || parsed.Notes.Any(n => n.Length > 500))
             throw new InvalidOperationException("Некорректные поля подписанного релиза.");
-        if (!Uri.TryCreate(parsed.InstallerUrl, UriKind.Absolute, out var permanent))
+        if (!Uri.TryCreate(parsed.InstallerUrl, UriKind.Absolute, out var installerUri))
             throw new InvalidOperationException("Не указан безопасный адрес установщика.");
         // The installer address must pass the same host and path rules before Channel.CheckPayload
         // receives the version, architecture and address.
-        EnsureAllowedUri(permanent, manifest: false);
+        EnsureAllowedUri(installerUri, manifest: false);
         Channel.CheckPayload(parsed.Version, parsed.Architecture, parsed.InstallerUrl);
         return parsed;
     }
