@@ -31,7 +31,7 @@ internal static class FeedbackSoundWave
     /// </summary>
     internal static (byte[] Value, int Milliseconds) CreateOzon(string tone, int volume, int repeatCount)
     {
-        var source = (tone switch { "alice" => Alice.Value, "victor" => Victor.Value, _ => throw new ArgumentOutOfRangeException(nameof(tone)) });
+        var source = tone switch { "alice" => Alice.Value, "victor" => Victor.Value, _ => throw new ArgumentOutOfRangeException(nameof(tone)) };
         var data = source.AsSpan(WaveHeaderSize);
         // 320 * 88200 / 1000 = 28224 bytes of zeroed, silent samples between copies.
         var gap = OzonRepeatGapMs * ByteRate / 1000;
@@ -86,7 +86,7 @@ internal static class FeedbackSoundWave
         // The RIFF size is 36 header bytes after it plus the data. The format chunk declares PCM,
         // mono, 44100 Hz, 88200 bytes per second, a block align of 2 and 16 bits.
         writer.Write("RIFF".ToCharArray()); writer.Write(36 + samples.Count * 2); writer.Write("WAVEfmt ".ToCharArray());
-        writer.Write(16); writer.Write((short)1); writer.Write((short)1); writer.Write(SampleRate); writer.Write(88_200);
+        writer.Write(16); writer.Write((short)1); writer.Write((short)1); writer.Write(SampleRate); writer.Write(ByteRate);
         writer.Write((short)2); writer.Write((short)16); writer.Write("data".ToCharArray()); writer.Write(samples.Count * 2);
         foreach (var sample in samples) writer.Write(sample);
         return stream.ToArray();

@@ -138,9 +138,8 @@ internal sealed class OperationHistory(string directory)
                     if ((job.Status is "sent" or "failed" or "interrupted" or "skipped" or "cancelled")
                         && DateTimeOffset.TryParse(job.UpdatedAt, CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out var at))
                     {
-                        var status = job.Status;
                         // A blank job detail is replaced by a fixed message for that status.
-                        var message = string.IsNullOrWhiteSpace(job.Details) ? status switch
+                        var message = string.IsNullOrWhiteSpace(job.Details) ? job.Status switch
                         {
                             "sent" => "Задание передано в Windows",
                             "failed" => "Ошибка печати",
@@ -384,7 +383,7 @@ internal sealed class OperationHistory(string directory)
         {
             date = dayName,
             success,
-            skipped = skipped,
+            skipped,
             errors,
             averageMs = measured > 0 ? totalMs / measured : (double?)null
         }, malformed, present);

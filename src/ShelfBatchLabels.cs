@@ -41,7 +41,7 @@ internal static class ShelfBatchLabels
             throw new ArgumentException("Задание пакетной печати содержит неверные параметры.");
         var (width, height) = GeneratorLabelRequest.PaperDimensions(paper);
         // For example, 58 by 40 paper gives a 464 by 320 pixel bitmap.
-        int pixelWidth = width * 8, pixelHeight = height * 8;
+        int pixelWidth = width * GeneratorLabelRenderer.DotsPerMm, pixelHeight = height * GeneratorLabelRenderer.DotsPerMm;
         using var font = new FontFamily("Arial");
         using var format = StringFormat.GenericTypographic;
         using var path = DigitPath(number, font, format);
